@@ -1,0 +1,167 @@
+/*
+ * Wraps one connected device for callers, exposing its identity and report sizes as read-only
+ * properties over a _DeviceInfo record. The record's Master field links the device back to its
+ * owning Hid, so closing a device also removes it from that Hid's lists. Closing releases the
+ * native handles, the wait registration and the unmanaged blocks the device owns. Dispose is the
+ * only public way to close a device, and both Dispose paths end in the same _close call.
+ */
+using System;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
+using System.Windows.Forms;
+
+namespace HidNet {
+	public delegate void ReportEventHandler(object Sender, ReportEventArgs e);
+
+	public class Device : IDisposable {
+		private _DeviceInfo _msi;
+		private GCHandle _dlgthandle;
+		private IntPtr _callback;
+		private unsafe _OVERLAPPED* _ovlp;
+		private unsafe sbyte* _buffer;
+		private bool _readstarted;
+
+		/// <summary>
+		/// Removes the device from the owning Hid first, then cancels the wait and closes the read,
+		/// write and event handles. It frees the unmanaged blocks last. A handle still equal to
+		/// IntPtr.Zero is skipped, so a device that was only partly opened can still be closed.
+		/// </summary>
+		private unsafe void _close() {
+			this._msi.Master.Unregister(this);
+			if(this._msi.EventObject != IntPtr.Zero) {
+				Module1.UnregisterWait(this._msi.EventObject.ToPointer());
+			}
+
+			if(this._msi.DeviceHandleR != IntPtr.Zero) {
+				Module1.CloseHandle(this._msi.DeviceHandleR.ToPointer());
+			}
+			if(this._msi.DeviceHandleW != IntPtr.Zero) {
+				Module1.CloseHandle(this._msi.DeviceHandleW.ToPointer());
+			}
+			if(this._msi.EventHandle != IntPtr.Zero) {
+				Module1.CloseHandle(this._msi.EventHandle.ToPointer());
+			}
+			Module1.delete((void*)this._msi.caps);
+			if(this._dlgthandle.IsAllocated) {
+				this._dlgthandle.Free();
+			}
+			if(this._msi is IDisposable) {
+				((IDisposable)this._msi).Dispose();
+			}
+			Module1.delete((void*)this._ovlp);
+			Module1.delete((void*)this._buffer);
+		}
+
+		public event ReportEventHandler Report;
+
+		/// <summary>
+		/// Copies the delegate to a local so that the null check and the call see the same
+		/// delegate, even if a handler unsubscribes in between.
+		/// </summary>
+		protected void raise_Report(object value0, ReportEventArgs value1) {
+			ReportEventHandler e = this.Report;
+			if(e != null) {
+				e(value0, value1);
+			}
+		}
+
+		public uint DeviceNo {
+			get {
+				return _msi.DeviceNo;
+			}
+		}
+
+		public ushort VendorID {
+			get {
+				return _msi.VendorID;
+			}
+		}
+
+		public ushort ProductID {
+			get {
+				return _msi.ProductID;
+			}
+		}
+
+		public ushort VersionNumber {
+			get {
+				return _msi.VersionNumber;
+			}
+		}
+
+		public string ManufacturerName {
+			get {
+				return _msi.ManufacturerName;
+			}
+		}
+
+		public string DevicePath {
+			get {
+				return _msi.DevicePath;
+			}
+		}
+
+		public string ProductName {
+			get {
+				return _msi.ProductName;
+			}
+		}
+
+		public string SerialNumber {
+			get {
+				return _msi.SerialNumber;
+			}
+		}
+
+		public bool CanWrite {
+			[return: MarshalAs(UnmanagedType.U1)]
+			get {
+				return _msi.CanWrite;
+			}
+		}
+
+		public bool CanRead {
+			[return: MarshalAs(UnmanagedType.U1)]
+			get {
+				return _msi.CanRead;
+			}
+		}
+
+		/// <summary>
+		/// Reads an unsigned 16-bit value at byte offset 4 of the caps block and casts it to short,
+		/// so a value above 32767 comes back negative: 40000 becomes -25536.
+		/// </summary>
+		public unsafe short InReportLength {
+			get {
+				return (short)(*((ushort*)((IntPtr)_msi.caps + 4)));
+			}
+		}
+
+		/// <summary>
+		/// Same read as InReportLength, but at byte offset 6, with the same sign wrap for values
+		/// above 32767.
+		/// </summary>
+		public unsafe short OutReportLength {
+			get {
+				return (short)(*((ushort*)((IntPtr)_msi.caps + 6)));
+			}
+		}
+
+		/// <summary>
+		/// Both branches call _close, so the result is the same whatever e is.
+		/// </summary>
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool e) {
+			if(e) {
+				this._close();
+			}
+			else {
+				this._close();
+			}
+		}
+
+		public void Dispose() {
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}
