@@ -1,0 +1,98 @@
+using System;
+using System.Windows.Forms;
+
+namespace HidNet {
+	public partial class Hid : Form {
+		/// <summary>
+		/// The start: registers for HID device-interface notifications and adds the devices present.
+		/// </summary>
+		protected unsafe override void OnHandleCreated(EventArgs e) {
+			base.OnHandleCreated(e);
+			Guid guid;
+			uint size;
+			Module1.HidD_GetHidGuid(&guid);
+			byte* filter = stackalloc byte[32];
+			*((int*)filter) = 32;
+			*((int*)(filter + 4)) = 5;
+			*((Guid*)(filter + 12)) = guid;
+			this._notifyhandle = Module1.RegisterDeviceNotificationW(this.Handle.ToPointer(), filter, 0);
+			void* set = Module1.SetupDiGetClassDevsW(&guid, null, null, 0x12);
+			byte* data = stackalloc byte[32];
+			*((int*)data) = 24 + IntPtr.Size;
+			for(uint index = 0; Module1.SetupDiEnumDeviceInterfaces(set, null, &guid, index, data) != 0; index += 1) {
+				size = 0;
+				Module1.SetupDiGetDeviceInterfaceDetailW(set, data, null, 0, &size, null);
+				byte* detail = (byte*)Module1.@new((int)size);
+				*((int*)detail) = IntPtr.Size == 8 ? 8 : 6;
+				if(Module1.SetupDiGetDeviceInterfaceDetailW(set, data, detail, size, null, null) != 0) {
+					this.deviceadd((char*)(detail + 4));
+				}
+				Module1.delete(detail);
+			}
+			Module1.SetupDiDestroyDeviceInfoList(set);
+		}
+
+		/// <summary>
+		/// A handle that fails stays IntPtr.Zero. A device that a set filter lacks is not added.
+		/// </summary>
+		private unsafe void deviceadd(char* path) {
+			string text = new string(path).ToLowerInvariant();
+			if(this._devs.IndexOfKey(text) > -1) {
+				return;
+			}
+			_DeviceInfo deviceinfo = new _DeviceInfo();
+			deviceinfo.DevicePath = text;
+			deviceinfo.DeviceHandleR = open(path, 0x80000000, 0x40000000);
+			deviceinfo.DeviceHandleW = open(path, 0x40000000, 0);
+			deviceinfo.CanRead = deviceinfo.DeviceHandleR != IntPtr.Zero;
+			deviceinfo.CanWrite = deviceinfo.DeviceHandleW != IntPtr.Zero;
+			void* handle = (deviceinfo.CanRead ? deviceinfo.DeviceHandleR : deviceinfo.DeviceHandleW).ToPointer();
+			byte* attributes = stackalloc byte[12];
+			*((uint*)attributes) = 12;
+			Module1.HidD_GetAttributes(handle, attributes);
+			deviceinfo.VendorID = *((ushort*)(attributes + 4));
+			deviceinfo.ProductID = *((ushort*)(attributes + 6));
+			deviceinfo.VersionNumber = *((ushort*)(attributes + 8));
+			if((this._vendorfilter != null && Array.IndexOf(this._vendorfilter, (int)deviceinfo.VendorID) < 0) || (this._productfilter != null && Array.IndexOf(this._productfilter, (int)deviceinfo.ProductID) < 0)) {
+				if(deviceinfo.CanRead) {
+					Module1.CloseHandle(deviceinfo.DeviceHandleR.ToPointer());
+				}
+				if(deviceinfo.CanWrite) {
+					Module1.CloseHandle(deviceinfo.DeviceHandleW.ToPointer());
+				}
+				return;
+			}
+
+			char* buffer = stackalloc char[384];
+			Module1.HidD_GetManufacturerString(handle, buffer, 254);
+			Module1.HidD_GetProductString(handle, buffer + 128, 254);
+			Module1.HidD_GetSerialNumberString(handle, buffer + 256, 254);
+			deviceinfo.ManufacturerName = new string(buffer);
+			deviceinfo.ProductName = new string(buffer + 128);
+			deviceinfo.SerialNumber = new string(buffer + 256);
+			deviceinfo.caps = (_HIDP_CAPS*)Module1.@new(sizeof(_HIDP_CAPS));
+			void* preparsed = null;
+			if(Module1.HidD_GetPreparsedData(handle, &preparsed) != 0) {
+				Module1.HidP_GetCaps(preparsed, deviceinfo.caps);
+				Module1.HidD_FreePreparsedData(preparsed);
+			}
+			deviceinfo.EventHandle = (IntPtr)Module1.CreateEventW(null, 0, 0, null);
+			deviceinfo.DeviceNo = (uint)this._cpsnr;
+			this._cpsnr += 1;
+			deviceinfo.Master = this;
+			this._devs.Add(text, deviceinfo);
+			Device device = new Device(deviceinfo);
+			device.Report += new ReportEventHandler(this.reportfwd);
+			this._publdevs.Add((int)deviceinfo.DeviceNo, device);
+			this.raise_Plug(device, EventArgs.Empty);
+		}
+
+		private unsafe IntPtr open(char* path, uint access, uint flags) {
+			IntPtr handle = (IntPtr)Module1.CreateFileW(path, access, 3, null, 3, flags, null);
+			if(handle == (IntPtr)(-1)) {
+				return IntPtr.Zero;
+			}
+			return handle;
+		}
+	}
+}
