@@ -21,6 +21,56 @@ namespace HidNet {
 		private unsafe sbyte* _buffer;
 		private bool _readstarted;
 
+		internal unsafe Device(_DeviceInfo msi) {
+			this._msi = msi;
+			if(msi.CanRead) {
+				void* wait = null;
+				this._ovlp = (_OVERLAPPED*)Module1.@new(sizeof(_OVERLAPPED));
+				this._ovlp->hEvent = msi.EventHandle;
+				this._buffer = (sbyte*)Module1.@new(this.InReportLength);
+				CallbackDelegate callback = new CallbackDelegate(this.readcomplete);
+				this._dlgthandle = GCHandle.Alloc(callback);
+				this._callback = Marshal.GetFunctionPointerForDelegate(callback);
+				Module1.RegisterWaitForSingleObject(&wait, msi.EventHandle.ToPointer(), this._callback.ToPointer(), null, 0xFFFFFFFF, 0);
+				msi.EventObject = (IntPtr)wait;
+				this.read();
+			}
+		}
+
+		private unsafe void read() {
+			Module1.ReadFile(this._msi.DeviceHandleR.ToPointer(), this._buffer, (uint)this.InReportLength, null, this._ovlp);
+			this._readstarted = true;
+		}
+
+		private unsafe void readcomplete(IntPtr cmp, byte value1) {
+			uint count = 0;
+			this._readstarted = false;
+			if(Module1.GetOverlappedResult(this._msi.DeviceHandleR.ToPointer(), this._ovlp, &count, 0) != 0) {
+				ReportEventArgs e = new ReportEventArgs();
+				e.Data = new byte[count];
+				Memory.MemCpy(e.Data, (IntPtr)this._buffer, (int)count);
+				this.raise_Report(this, e);
+				this.read();
+			}
+		}
+
+		/// <summary>
+		/// Data is cut or padded with zeros to OutReportLength bytes.
+		/// </summary>
+		public unsafe void Write(byte[] data) {
+			uint count = 0;
+			if(this._msi.DeviceHandleW == IntPtr.Zero) {
+				throw new HidException("The device has no write handle.");
+			}
+			void* block = Module1.@new(this.OutReportLength);
+			Memory.MemCpy((IntPtr)block, data, this.OutReportLength);
+			int result = Module1.WriteFile(this._msi.DeviceHandleW.ToPointer(), block, (uint)this.OutReportLength, &count, null);
+			Module1.delete(block);
+			if(result == 0) {
+				throw new HidException("The output report could not be written.");
+			}
+		}
+
 		/// <summary>
 		/// Removes the device from the owning Hid first, then cancels the wait and closes the read,
 		/// write and event handles. It frees the unmanaged blocks last. A handle still equal to
