@@ -54,9 +54,6 @@ namespace HidNet {
 			}
 		}
 
-		/// <summary>
-		/// Data is cut or padded with zeros to OutReportLength bytes.
-		/// </summary>
 		public unsafe void Write(byte[] data) {
 			uint count = 0;
 			if(this._msi.DeviceHandleW == IntPtr.Zero) {

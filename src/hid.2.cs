@@ -9,7 +9,6 @@ namespace HidNet {
 		protected unsafe override void OnHandleCreated(EventArgs e) {
 			base.OnHandleCreated(e);
 			Guid guid;
-			uint size;
 			Module1.HidD_GetHidGuid(&guid);
 			byte* filter = stackalloc byte[32];
 			*((int*)filter) = 32;
@@ -20,7 +19,7 @@ namespace HidNet {
 			byte* data = stackalloc byte[32];
 			*((int*)data) = 24 + IntPtr.Size;
 			for(uint index = 0; Module1.SetupDiEnumDeviceInterfaces(set, null, &guid, index, data) != 0; index += 1) {
-				size = 0;
+				uint size = 0;
 				Module1.SetupDiGetDeviceInterfaceDetailW(set, data, null, 0, &size, null);
 				byte* detail = (byte*)Module1.@new((int)size);
 				*((int*)detail) = IntPtr.Size == 8 ? 8 : 6;

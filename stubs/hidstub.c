@@ -140,6 +140,9 @@ void HidD_GetHidGuid(void *guid) {
 }
 
 BOOLEAN HidD_GetAttributes(handle *file, uint16_t *attributes) {
+	if(!file) {
+		return 0;
+	}
 	attributes[2] = file->dev.ids[0];
 	attributes[3] = file->dev.ids[1];
 	attributes[4] = file->dev.ids[2];
@@ -147,22 +150,34 @@ BOOLEAN HidD_GetAttributes(handle *file, uint16_t *attributes) {
 }
 
 BOOLEAN HidD_GetManufacturerString(handle *file, uint16_t *buffer, DWORD length) {
+	if(!file) {
+		return 0;
+	}
 	widen(buffer, file->dev.strings[0], length / 2);
 	return 1;
 }
 
 BOOLEAN HidD_GetProductString(handle *file, uint16_t *buffer, DWORD length) {
+	if(!file) {
+		return 0;
+	}
 	widen(buffer, file->dev.strings[1], length / 2);
 	return 1;
 }
 
 BOOLEAN HidD_GetSerialNumberString(handle *file, uint16_t *buffer, DWORD length) {
+	if(!file) {
+		return 0;
+	}
 	widen(buffer, file->dev.strings[2], length / 2);
 	return 1;
 }
 
 /* The preparsed data is the handle's own copy of the line. */
 BOOLEAN HidD_GetPreparsedData(handle *file, device **preparsed) {
+	if(!file) {
+		return 0;
+	}
 	*preparsed = &file->dev;
 	return 1;
 }

@@ -61,7 +61,7 @@ public class HidTests : IDisposable {
 		}
 	}
 
-	// A report written to a device comes back on each read handle still open on it, in every window.
+	// What one window writes to a device reaches every read handle still open on it.
 	[Fact]
 	public void DeviceChangesAndDisposeCloseTheDevices() {
 		using(TestHid writer = new TestHid()) {
