@@ -42,6 +42,14 @@ static void widen(uint16_t *to, const char *from, size_t chars) {
 	to[index] = 0;
 }
 
+static BOOLEAN getstring(handle *file, int which, uint16_t *buffer, DWORD length) {
+	if(!file) {
+		return 0;
+	}
+	widen(buffer, file->dev.strings[which], length / 2);
+	return 1;
+}
+
 /* Opens a device file that exists and holds at least the ids and report lengths. */
 void *CreateFileW(const uint16_t *name) {
 	handle *file = calloc(1, sizeof *file);
@@ -150,27 +158,15 @@ BOOLEAN HidD_GetAttributes(handle *file, uint16_t *attributes) {
 }
 
 BOOLEAN HidD_GetManufacturerString(handle *file, uint16_t *buffer, DWORD length) {
-	if(!file) {
-		return 0;
-	}
-	widen(buffer, file->dev.strings[0], length / 2);
-	return 1;
+	return getstring(file, 0, buffer, length);
 }
 
 BOOLEAN HidD_GetProductString(handle *file, uint16_t *buffer, DWORD length) {
-	if(!file) {
-		return 0;
-	}
-	widen(buffer, file->dev.strings[1], length / 2);
-	return 1;
+	return getstring(file, 1, buffer, length);
 }
 
 BOOLEAN HidD_GetSerialNumberString(handle *file, uint16_t *buffer, DWORD length) {
-	if(!file) {
-		return 0;
-	}
-	widen(buffer, file->dev.strings[2], length / 2);
-	return 1;
+	return getstring(file, 2, buffer, length);
 }
 
 /* The preparsed data is the handle's own copy of the line. */
