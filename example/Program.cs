@@ -11,7 +11,6 @@ public static class Program {
 			hid.VendorFilter = args.Select(arg => int.Parse(arg, NumberStyles.HexNumber)).ToArray();
 		}
 		hid.Plug += (sender, e) => Console.WriteLine("plug {0}", ((Device)sender).DeviceNo);
-		hid.Unplug += (sender, e) => Console.WriteLine("unplug {0}", ((Device)sender).DeviceNo);
 		hid.Report += (sender, e) => Console.WriteLine("report {0}: {1}", ((Device)sender).DeviceNo, BitConverter.ToString(e.Data));
 		IntPtr handle = hid.Handle;
 		foreach(Device device in hid.Devices.Values) {

@@ -61,7 +61,6 @@ public class HidTests : IDisposable {
 		}
 	}
 
-	// What one window writes to a device reaches every read handle still open on it.
 	[Fact]
 	public void DeviceChangesAndDisposeCloseTheDevices() {
 		using(TestHid writer = new TestHid()) {
