@@ -20,6 +20,7 @@ namespace HidNet {
 		private unsafe _OVERLAPPED* _ovlp;
 		private unsafe sbyte* _buffer;
 		private bool _readstarted;
+		private bool _closed;
 
 		internal unsafe Device(_DeviceInfo msi) {
 			this._msi = msi;
@@ -72,8 +73,13 @@ namespace HidNet {
 		/// Removes the device from the owning Hid first, then cancels the wait and closes the read,
 		/// write and event handles. It frees the unmanaged blocks last. A handle still equal to
 		/// IntPtr.Zero is skipped, so a device that was only partly opened can still be closed.
+		/// A second call does nothing.
 		/// </summary>
 		private unsafe void _close() {
+			if(this._closed) {
+				return;
+			}
+			this._closed = true;
 			this._msi.Master.Unregister(this);
 			if(this._msi.EventObject != IntPtr.Zero) {
 				Module1.UnregisterWait(this._msi.EventObject.ToPointer());

@@ -38,7 +38,7 @@ namespace HidNet {
 				device = this._publdevs[(int)deviceinfo.DeviceNo];
 				this.raise_Unplug(device, EventArgs.Empty);
 				this._publdevs.Remove((int)deviceinfo.DeviceNo);
-				this._devs.RemoveAt(index);
+				this._devs.Remove(text);
 				if(device != null) {
 					device.Dispose();
 				}

@@ -69,6 +69,7 @@ public class HidTests : IDisposable {
 			hid.Send(0x8000, this.path("c"));
 			hid.Send(0x8000, this.path("c"));
 			hid.Send(0x8004, this.path("none"));
+			hid.Unplug += (sender, e) => ((Device)sender).Dispose();
 			hid.Send(0x8004, this.path("a"));
 			hid.Devices[1].Dispose();
 			Assert.Equal(new[] { 2 }, hid.Devices.Keys);
