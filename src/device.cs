@@ -51,7 +51,9 @@ namespace HidNet {
 				e.Data = new byte[count];
 				Memory.MemCpy(e.Data, (IntPtr)this._buffer, (int)count);
 				this.raise_Report(this, e);
-				this.read();
+				if(!this._closed) {
+					this.read();
+				}
 			}
 		}
 

@@ -86,6 +86,7 @@ public class HidTests : IDisposable {
 	public void WriteComesBackAsReports() {
 		using(TestHid hid = new TestHid()) {
 			hid.Devices[0].Write(new byte[] { 1, 2, 3 });
+			hid.Report += (sender, e) => ((Device)sender).Dispose();
 			hid.Devices[0].Write(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 });
 			Assert.Equal(new[] { "Widget 01-02-03-00-00-00-00-00", "Widget 01-02-03-04-05-06-07-08" }, hid.Log.GetRange(2, 2));
 			Assert.Throws<HidException>(() => hid.Devices[1].Write(new byte[] { 1 }));
