@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace HidNet {
 	public partial class Hid : Form {
 		/// <summary>
-		/// The start: registers for HID device-interface notifications and adds the devices present.
+		/// Registers for HID device-interface notifications and adds the devices present.
 		/// </summary>
 		protected unsafe override void OnHandleCreated(EventArgs e) {
 			base.OnHandleCreated(e);
