@@ -26,27 +26,27 @@ namespace HidNet {
 			this._msi = msi;
 			if(msi.CanRead) {
 				void* wait = null;
-				this._ovlp = (_OVERLAPPED*)Module1.@new(sizeof(_OVERLAPPED));
+				this._ovlp = (_OVERLAPPED*)Native.@new(sizeof(_OVERLAPPED));
 				this._ovlp->hEvent = msi.EventHandle;
-				this._buffer = (sbyte*)Module1.@new(this.InReportLength);
+				this._buffer = (sbyte*)Native.@new(this.InReportLength);
 				CallbackDelegate callback = new CallbackDelegate(this.readcomplete);
 				this._dlgthandle = GCHandle.Alloc(callback);
 				this._callback = Marshal.GetFunctionPointerForDelegate(callback);
-				Module1.RegisterWaitForSingleObject(&wait, msi.EventHandle.ToPointer(), this._callback.ToPointer(), null, 0xFFFFFFFF, 0);
+				Native.RegisterWaitForSingleObject(&wait, msi.EventHandle.ToPointer(), this._callback.ToPointer(), null, 0xFFFFFFFF, 0);
 				msi.EventObject = (IntPtr)wait;
 				this.read();
 			}
 		}
 
 		private unsafe void read() {
-			Module1.ReadFile(this._msi.DeviceHandleR.ToPointer(), this._buffer, (uint)this.InReportLength, null, this._ovlp);
+			Native.ReadFile(this._msi.DeviceHandleR.ToPointer(), this._buffer, (uint)this.InReportLength, null, this._ovlp);
 			this._readstarted = true;
 		}
 
 		private unsafe void readcomplete(IntPtr cmp, byte value1) {
 			uint count = 0;
 			this._readstarted = false;
-			if(Module1.GetOverlappedResult(this._msi.DeviceHandleR.ToPointer(), this._ovlp, &count, 0) != 0) {
+			if(Native.GetOverlappedResult(this._msi.DeviceHandleR.ToPointer(), this._ovlp, &count, 0) != 0) {
 				ReportEventArgs e = new ReportEventArgs();
 				e.Data = new byte[count];
 				Memory.MemCpy(e.Data, (IntPtr)this._buffer, (int)count);
@@ -62,10 +62,10 @@ namespace HidNet {
 			if(this._msi.DeviceHandleW == IntPtr.Zero) {
 				throw new HidException("The device has no write handle.");
 			}
-			void* block = Module1.@new(this.OutReportLength);
+			void* block = Native.@new(this.OutReportLength);
 			Memory.MemCpy((IntPtr)block, data, this.OutReportLength);
-			int result = Module1.WriteFile(this._msi.DeviceHandleW.ToPointer(), block, (uint)this.OutReportLength, &count, null);
-			Module1.delete(block);
+			int result = Native.WriteFile(this._msi.DeviceHandleW.ToPointer(), block, (uint)this.OutReportLength, &count, null);
+			Native.delete(block);
 			if(result == 0) {
 				throw new HidException("The output report could not be written.");
 			}
@@ -84,27 +84,27 @@ namespace HidNet {
 			this._closed = true;
 			this._msi.Master.Unregister(this);
 			if(this._msi.EventObject != IntPtr.Zero) {
-				Module1.UnregisterWait(this._msi.EventObject.ToPointer());
+				Native.UnregisterWait(this._msi.EventObject.ToPointer());
 			}
 
 			if(this._msi.DeviceHandleR != IntPtr.Zero) {
-				Module1.CloseHandle(this._msi.DeviceHandleR.ToPointer());
+				Native.CloseHandle(this._msi.DeviceHandleR.ToPointer());
 			}
 			if(this._msi.DeviceHandleW != IntPtr.Zero) {
-				Module1.CloseHandle(this._msi.DeviceHandleW.ToPointer());
+				Native.CloseHandle(this._msi.DeviceHandleW.ToPointer());
 			}
 			if(this._msi.EventHandle != IntPtr.Zero) {
-				Module1.CloseHandle(this._msi.EventHandle.ToPointer());
+				Native.CloseHandle(this._msi.EventHandle.ToPointer());
 			}
-			Module1.delete((void*)this._msi.caps);
+			Native.delete((void*)this._msi.caps);
 			if(this._dlgthandle.IsAllocated) {
 				this._dlgthandle.Free();
 			}
 			if(this._msi is IDisposable) {
 				((IDisposable)this._msi).Dispose();
 			}
-			Module1.delete((void*)this._ovlp);
-			Module1.delete((void*)this._buffer);
+			Native.delete((void*)this._ovlp);
+			Native.delete((void*)this._buffer);
 		}
 
 		public event ReportEventHandler Report;

@@ -51,7 +51,7 @@ namespace HidNet {
 		/// throw.
 		/// </summary>
 		private unsafe void close() {
-			Module1.UnregisterDeviceNotification(this._notifyhandle);
+			Native.UnregisterDeviceNotification(this._notifyhandle);
 			int index;
 			Device[] devicearray = new Device[this._publdevs.Count];
 			this._publdevs.Values.CopyTo(devicearray, 0);

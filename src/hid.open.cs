@@ -9,26 +9,26 @@ namespace HidNet {
 		protected unsafe override void OnHandleCreated(EventArgs e) {
 			base.OnHandleCreated(e);
 			Guid guid;
-			Module1.HidD_GetHidGuid(&guid);
+			Native.HidD_GetHidGuid(&guid);
 			byte* filter = stackalloc byte[32];
 			*((int*)filter) = 32;
 			*((int*)(filter + 4)) = 5;
 			*((Guid*)(filter + 12)) = guid;
-			this._notifyhandle = Module1.RegisterDeviceNotificationW(this.Handle.ToPointer(), filter, 0);
-			void* set = Module1.SetupDiGetClassDevsW(&guid, null, null, 0x12);
+			this._notifyhandle = Native.RegisterDeviceNotificationW(this.Handle.ToPointer(), filter, 0);
+			void* set = Native.SetupDiGetClassDevsW(&guid, null, null, 0x12);
 			byte* data = stackalloc byte[32];
 			*((int*)data) = 24 + IntPtr.Size;
-			for(uint index = 0; Module1.SetupDiEnumDeviceInterfaces(set, null, &guid, index, data) != 0; index += 1) {
+			for(uint index = 0; Native.SetupDiEnumDeviceInterfaces(set, null, &guid, index, data) != 0; index += 1) {
 				uint size = 0;
-				Module1.SetupDiGetDeviceInterfaceDetailW(set, data, null, 0, &size, null);
-				byte* detail = (byte*)Module1.@new((int)size);
+				Native.SetupDiGetDeviceInterfaceDetailW(set, data, null, 0, &size, null);
+				byte* detail = (byte*)Native.@new((int)size);
 				*((int*)detail) = IntPtr.Size == 8 ? 8 : 6;
-				if(Module1.SetupDiGetDeviceInterfaceDetailW(set, data, detail, size, null, null) != 0) {
+				if(Native.SetupDiGetDeviceInterfaceDetailW(set, data, detail, size, null, null) != 0) {
 					this.deviceadd((char*)(detail + 4));
 				}
-				Module1.delete(detail);
+				Native.delete(detail);
 			}
-			Module1.SetupDiDestroyDeviceInfoList(set);
+			Native.SetupDiDestroyDeviceInfoList(set);
 		}
 
 		/// <summary>
@@ -48,34 +48,34 @@ namespace HidNet {
 			void* handle = (deviceinfo.CanRead ? deviceinfo.DeviceHandleR : deviceinfo.DeviceHandleW).ToPointer();
 			byte* attributes = stackalloc byte[12];
 			*((uint*)attributes) = 12;
-			Module1.HidD_GetAttributes(handle, attributes);
+			Native.HidD_GetAttributes(handle, attributes);
 			deviceinfo.VendorID = *((ushort*)(attributes + 4));
 			deviceinfo.ProductID = *((ushort*)(attributes + 6));
 			deviceinfo.VersionNumber = *((ushort*)(attributes + 8));
 			if((this._vendorfilter != null && Array.IndexOf(this._vendorfilter, (int)deviceinfo.VendorID) < 0) || (this._productfilter != null && Array.IndexOf(this._productfilter, (int)deviceinfo.ProductID) < 0)) {
 				if(deviceinfo.CanRead) {
-					Module1.CloseHandle(deviceinfo.DeviceHandleR.ToPointer());
+					Native.CloseHandle(deviceinfo.DeviceHandleR.ToPointer());
 				}
 				if(deviceinfo.CanWrite) {
-					Module1.CloseHandle(deviceinfo.DeviceHandleW.ToPointer());
+					Native.CloseHandle(deviceinfo.DeviceHandleW.ToPointer());
 				}
 				return;
 			}
 
 			char* buffer = stackalloc char[384];
-			Module1.HidD_GetManufacturerString(handle, buffer, 254);
-			Module1.HidD_GetProductString(handle, buffer + 128, 254);
-			Module1.HidD_GetSerialNumberString(handle, buffer + 256, 254);
+			Native.HidD_GetManufacturerString(handle, buffer, 254);
+			Native.HidD_GetProductString(handle, buffer + 128, 254);
+			Native.HidD_GetSerialNumberString(handle, buffer + 256, 254);
 			deviceinfo.ManufacturerName = new string(buffer);
 			deviceinfo.ProductName = new string(buffer + 128);
 			deviceinfo.SerialNumber = new string(buffer + 256);
-			deviceinfo.caps = (_HIDP_CAPS*)Module1.@new(sizeof(_HIDP_CAPS));
+			deviceinfo.caps = (_HIDP_CAPS*)Native.@new(sizeof(_HIDP_CAPS));
 			void* preparsed = null;
-			if(Module1.HidD_GetPreparsedData(handle, &preparsed) != 0) {
-				Module1.HidP_GetCaps(preparsed, deviceinfo.caps);
-				Module1.HidD_FreePreparsedData(preparsed);
+			if(Native.HidD_GetPreparsedData(handle, &preparsed) != 0) {
+				Native.HidP_GetCaps(preparsed, deviceinfo.caps);
+				Native.HidD_FreePreparsedData(preparsed);
 			}
-			deviceinfo.EventHandle = (IntPtr)Module1.CreateEventW(null, 0, 0, null);
+			deviceinfo.EventHandle = (IntPtr)Native.CreateEventW(null, 0, 0, null);
 			deviceinfo.DeviceNo = (uint)this._cpsnr;
 			this._cpsnr += 1;
 			deviceinfo.Master = this;
@@ -87,7 +87,7 @@ namespace HidNet {
 		}
 
 		private unsafe IntPtr open(char* path, uint access, uint flags) {
-			IntPtr handle = (IntPtr)Module1.CreateFileW(path, access, 3, null, 3, flags, null);
+			IntPtr handle = (IntPtr)Native.CreateFileW(path, access, 3, null, 3, flags, null);
 			if(handle == (IntPtr)(-1)) {
 				return IntPtr.Zero;
 			}

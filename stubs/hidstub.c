@@ -1,6 +1,6 @@
 /*
  * A plain stand-in for Windows' HID stack and its devices (the README says what it does), so that
- * HidNet runs on Linux: the entry points that Module1 declares, which HidNet.dll.config maps here.
+ * HidNet runs on Linux: the entry points that Native declares, which HidNet.dll.config maps here.
  * A signature leaves out the trailing parameters that the stand-in does not use.
  */
 #include <dirent.h>

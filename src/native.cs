@@ -36,7 +36,7 @@ namespace HidNet {
 	public struct _DEV_BROADCAST_HDR {
 	}
 
-	internal static unsafe class Module1 {
+	internal static unsafe class Native {
 		// A zeroed block of unmanaged memory, which delete frees.
 		internal static void* @new(int size) {
 			byte* block = (byte*)Marshal.AllocHGlobal(size).ToPointer();
