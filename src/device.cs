@@ -96,15 +96,15 @@ namespace HidNet {
 			if(this._msi.EventHandle != IntPtr.Zero) {
 				Native.CloseHandle(this._msi.EventHandle.ToPointer());
 			}
-			Native.delete((void*)this._msi.caps);
+			Native.delete(this._msi.caps);
 			if(this._dlgthandle.IsAllocated) {
 				this._dlgthandle.Free();
 			}
 			if(this._msi is IDisposable) {
 				((IDisposable)this._msi).Dispose();
 			}
-			Native.delete((void*)this._ovlp);
-			Native.delete((void*)this._buffer);
+			Native.delete(this._ovlp);
+			Native.delete(this._buffer);
 		}
 
 		public event ReportEventHandler Report;

@@ -29,7 +29,7 @@ namespace HidNet {
 			index = 0;
 			if(0 < Math.Min(from.Length, length)) {
 				do {
-					*((sbyte*)(index + buffer)) = (sbyte)from[index];
+					*(index + buffer) = (sbyte)from[index];
 					index += 1;
 				}
 				while(index < Math.Min(from.Length, length));
