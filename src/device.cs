@@ -14,7 +14,7 @@ namespace HidNet {
 	public delegate void ReportEventHandler(object Sender, ReportEventArgs e);
 
 	public class Device : IDisposable {
-		private _DeviceInfo _msi;
+		private _DeviceInfo _info;
 		private GCHandle _dlgthandle;
 		private IntPtr _callback;
 		private unsafe _OVERLAPPED* _ovlp;
@@ -22,31 +22,31 @@ namespace HidNet {
 		private bool _readstarted;
 		private bool _closed;
 
-		internal unsafe Device(_DeviceInfo msi) {
-			this._msi = msi;
-			if(msi.CanRead) {
+		internal unsafe Device(_DeviceInfo info) {
+			this._info = info;
+			if(info.CanRead) {
 				void* wait = null;
 				this._ovlp = (_OVERLAPPED*)Native.@new(sizeof(_OVERLAPPED));
-				this._ovlp->hEvent = msi.EventHandle;
+				this._ovlp->hEvent = info.EventHandle;
 				this._buffer = (sbyte*)Native.@new(this.InReportLength);
 				CallbackDelegate callback = new CallbackDelegate(this.readcomplete);
 				this._dlgthandle = GCHandle.Alloc(callback);
 				this._callback = Marshal.GetFunctionPointerForDelegate(callback);
-				Native.RegisterWaitForSingleObject(&wait, msi.EventHandle.ToPointer(), this._callback.ToPointer(), null, 0xFFFFFFFF, 0);
-				msi.EventObject = (IntPtr)wait;
+				Native.RegisterWaitForSingleObject(&wait, info.EventHandle.ToPointer(), this._callback.ToPointer(), null, 0xFFFFFFFF, 0);
+				info.EventObject = (IntPtr)wait;
 				this.read();
 			}
 		}
 
 		private unsafe void read() {
-			Native.ReadFile(this._msi.DeviceHandleR.ToPointer(), this._buffer, (uint)this.InReportLength, null, this._ovlp);
+			Native.ReadFile(this._info.DeviceHandleR.ToPointer(), this._buffer, (uint)this.InReportLength, null, this._ovlp);
 			this._readstarted = true;
 		}
 
 		private unsafe void readcomplete(IntPtr cmp, byte value1) {
 			uint count = 0;
 			this._readstarted = false;
-			if(Native.GetOverlappedResult(this._msi.DeviceHandleR.ToPointer(), this._ovlp, &count, 0) != 0) {
+			if(Native.GetOverlappedResult(this._info.DeviceHandleR.ToPointer(), this._ovlp, &count, 0) != 0) {
 				ReportEventArgs e = new ReportEventArgs();
 				e.Data = new byte[count];
 				Memory.MemCpy(e.Data, (IntPtr)this._buffer, (int)count);
@@ -59,12 +59,12 @@ namespace HidNet {
 
 		public unsafe void Write(byte[] data) {
 			uint count = 0;
-			if(this._msi.DeviceHandleW == IntPtr.Zero) {
+			if(this._info.DeviceHandleW == IntPtr.Zero) {
 				throw new HidException("The device has no write handle.");
 			}
 			void* block = Native.@new(this.OutReportLength);
 			Memory.MemCpy((IntPtr)block, data, this.OutReportLength);
-			int result = Native.WriteFile(this._msi.DeviceHandleW.ToPointer(), block, (uint)this.OutReportLength, &count, null);
+			int result = Native.WriteFile(this._info.DeviceHandleW.ToPointer(), block, (uint)this.OutReportLength, &count, null);
 			Native.delete(block);
 			if(result == 0) {
 				throw new HidException("The output report could not be written.");
@@ -82,26 +82,26 @@ namespace HidNet {
 				return;
 			}
 			this._closed = true;
-			this._msi.Master.Unregister(this);
-			if(this._msi.EventObject != IntPtr.Zero) {
-				Native.UnregisterWait(this._msi.EventObject.ToPointer());
+			this._info.Master.Unregister(this);
+			if(this._info.EventObject != IntPtr.Zero) {
+				Native.UnregisterWait(this._info.EventObject.ToPointer());
 			}
 
-			if(this._msi.DeviceHandleR != IntPtr.Zero) {
-				Native.CloseHandle(this._msi.DeviceHandleR.ToPointer());
+			if(this._info.DeviceHandleR != IntPtr.Zero) {
+				Native.CloseHandle(this._info.DeviceHandleR.ToPointer());
 			}
-			if(this._msi.DeviceHandleW != IntPtr.Zero) {
-				Native.CloseHandle(this._msi.DeviceHandleW.ToPointer());
+			if(this._info.DeviceHandleW != IntPtr.Zero) {
+				Native.CloseHandle(this._info.DeviceHandleW.ToPointer());
 			}
-			if(this._msi.EventHandle != IntPtr.Zero) {
-				Native.CloseHandle(this._msi.EventHandle.ToPointer());
+			if(this._info.EventHandle != IntPtr.Zero) {
+				Native.CloseHandle(this._info.EventHandle.ToPointer());
 			}
-			Native.delete(this._msi.caps);
+			Native.delete(this._info.caps);
 			if(this._dlgthandle.IsAllocated) {
 				this._dlgthandle.Free();
 			}
-			if(this._msi is IDisposable) {
-				((IDisposable)this._msi).Dispose();
+			if(this._info is IDisposable) {
+				((IDisposable)this._info).Dispose();
 			}
 			Native.delete(this._ovlp);
 			Native.delete(this._buffer);
@@ -122,63 +122,63 @@ namespace HidNet {
 
 		public uint DeviceNo {
 			get {
-				return _msi.DeviceNo;
+				return _info.DeviceNo;
 			}
 		}
 
 		public ushort VendorID {
 			get {
-				return _msi.VendorID;
+				return _info.VendorID;
 			}
 		}
 
 		public ushort ProductID {
 			get {
-				return _msi.ProductID;
+				return _info.ProductID;
 			}
 		}
 
 		public ushort VersionNumber {
 			get {
-				return _msi.VersionNumber;
+				return _info.VersionNumber;
 			}
 		}
 
 		public string ManufacturerName {
 			get {
-				return _msi.ManufacturerName;
+				return _info.ManufacturerName;
 			}
 		}
 
 		public string DevicePath {
 			get {
-				return _msi.DevicePath;
+				return _info.DevicePath;
 			}
 		}
 
 		public string ProductName {
 			get {
-				return _msi.ProductName;
+				return _info.ProductName;
 			}
 		}
 
 		public string SerialNumber {
 			get {
-				return _msi.SerialNumber;
+				return _info.SerialNumber;
 			}
 		}
 
 		public bool CanWrite {
 			[return: MarshalAs(UnmanagedType.U1)]
 			get {
-				return _msi.CanWrite;
+				return _info.CanWrite;
 			}
 		}
 
 		public bool CanRead {
 			[return: MarshalAs(UnmanagedType.U1)]
 			get {
-				return _msi.CanRead;
+				return _info.CanRead;
 			}
 		}
 
@@ -188,7 +188,7 @@ namespace HidNet {
 		/// </summary>
 		public unsafe short InReportLength {
 			get {
-				return (short)(*((ushort*)((IntPtr)_msi.caps + 4)));
+				return (short)(*((ushort*)((IntPtr)_info.caps + 4)));
 			}
 		}
 
@@ -198,7 +198,7 @@ namespace HidNet {
 		/// </summary>
 		public unsafe short OutReportLength {
 			get {
-				return (short)(*((ushort*)((IntPtr)_msi.caps + 6)));
+				return (short)(*((ushort*)((IntPtr)_info.caps + 6)));
 			}
 		}
 

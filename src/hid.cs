@@ -17,7 +17,7 @@ namespace HidNet {
 		private readonly SortedList _devs = new SortedList();
 		private readonly SortedList<int, Device> _publdevs = new SortedList<int, Device>();
 		private unsafe void* _notifyhandle;
-		private int _cpsnr;
+		private int _nextno;
 		private int[] _vendorfilter;
 		private int[] _productfilter;
 

@@ -76,8 +76,8 @@ namespace HidNet {
 				Native.HidD_FreePreparsedData(preparsed);
 			}
 			deviceinfo.EventHandle = (IntPtr)Native.CreateEventW(null, 0, 0, null);
-			deviceinfo.DeviceNo = (uint)this._cpsnr;
-			this._cpsnr += 1;
+			deviceinfo.DeviceNo = (uint)this._nextno;
+			this._nextno += 1;
 			deviceinfo.Master = this;
 			this._devs.Add(text, deviceinfo);
 			Device device = new Device(deviceinfo);
