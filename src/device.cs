@@ -43,7 +43,7 @@ namespace HidNet {
 			this._readstarted = true;
 		}
 
-		private unsafe void readcomplete(IntPtr cmp, byte value1) {
+		private unsafe void readcomplete(IntPtr context, byte timedout) {
 			uint count = 0;
 			this._readstarted = false;
 			if(Native.GetOverlappedResult(this._info.DeviceHandleR.ToPointer(), this._ovlp, &count, 0) != 0) {
@@ -203,10 +203,10 @@ namespace HidNet {
 		}
 
 		/// <summary>
-		/// Both branches call _close, so the result is the same whatever e is.
+		/// Both branches call _close, so the result is the same whatever disposing is.
 		/// </summary>
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool e) {
-			if(e) {
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+			if(disposing) {
 				this._close();
 			}
 			else {

@@ -174,8 +174,8 @@ namespace HidNet {
 		/// <summary>
 		/// The finally block makes the base Form dispose run even if closing the devices throws.
 		/// </summary>
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool e) {
-			if(e) {
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+			if(disposing) {
 				try {
 					this.disposeManaged();
 				}

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace HidNet {
-	internal delegate void CallbackDelegate(IntPtr cmp, byte value1);
+	internal delegate void CallbackDelegate(IntPtr context, byte timedout);
 
 	public class ReportEventArgs : EventArgs {
 		private byte[] _data;
