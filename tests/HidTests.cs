@@ -1,4 +1,4 @@
-// The Hid and Device jobs on the stand-in in stubs/.
+// Hid and Device on the stand-in in stubs/.
 using System;
 using System.Collections.Generic;
 using System.IO;
